@@ -147,6 +147,21 @@ namespace AvatarLegendData.Tests
         }
 
         [Fact]
+        public void RangeDrawsOnlyTheInstancesFromStartIndex()
+        {
+            InstancedModel model = LoadSquare("Range", Texture(Color.White));
+            Matrix[] transforms = { Place(8, 2, 2), Place(8, 12, 12), Place(8, 22, 22) };
+
+            Color[] pixels = Render(() => model.DrawInstances(transforms, Matrix.Identity, Projection, 1, 2));
+            Assert.Equal(Background, At(pixels, 5, 5));
+            Assert.NotEqual(Background, At(pixels, 15, 15));
+            Assert.NotEqual(Background, At(pixels, 25, 25));
+
+            pixels = Render(() => model.DrawInstances(transforms, Matrix.Identity, Projection, 1, 0));
+            Assert.All(pixels, p => Assert.Equal(Background, p));
+        }
+
+        [Fact]
         public void LeavesDrawOpaqueAndBlendedTexelsAndSwayWithTime()
         {
             // Two opaque green texels, then two half-transparent red ones (premultiplied).

@@ -108,8 +108,8 @@ namespace AvatarLegendData.Graphics
         }
 
         /// <summary>
-        /// drawCount is the instance count passed to the GPU and must not exceed the number of
-        /// transforms uploaded.
+        /// Draws drawCount instances from transform startIndex on; startIndex + drawCount must not
+        /// exceed the number of transforms uploaded.
         /// </summary>
         public void Draw(InstancingMode instancingMode, Matrix[] instanceTransforms, Matrix view, Matrix projection, int startIndex, int drawCount)
         {
@@ -147,7 +147,7 @@ namespace AvatarLegendData.Graphics
                 pass.Apply();
 
                 // For example, 36 indices give 12 triangles, drawn once per instance.
-                graphicsDevice.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, vertexCount, 0, indexCount / 3, drawCount);
+                graphicsDevice.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, indexCount / 3, startIndex, drawCount);
             }
 
             // The second leaf pass draws the same instances again with the alpha test reversed. It
@@ -175,7 +175,7 @@ namespace AvatarLegendData.Graphics
                     EffectPass pass = effect.CurrentTechnique.Passes[i];
                     pass.Apply();
 
-                    graphicsDevice.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, vertexCount, 0, indexCount / 3, drawCount);
+                    graphicsDevice.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, indexCount / 3, startIndex, drawCount);
                 }
             }
         }
