@@ -114,7 +114,7 @@ namespace AvatarLegendData.Graphics
         public void Draw(InstancingMode instancingMode, Matrix[] instanceTransforms, Matrix view, Matrix projection, int startIndex, int drawCount)
         {
             // The technique and parameters must be set before the passes are applied below.
-            SetRenderStates(instancingMode, view, projection);
+            SetEffectParameters(instancingMode, view, projection);
             PrepInstances(instanceTransforms);
 
             if (instancingMode == InstancingMode.Regular)
@@ -203,7 +203,7 @@ namespace AvatarLegendData.Graphics
             graphicsDevice.Indices = IndexBuffer;
         }
 
-        private void SetRenderStates(InstancingMode instancingMode, Matrix view, Matrix projection)
+        private void SetEffectParameters(InstancingMode instancingMode, Matrix view, Matrix projection)
         {
             // A mode outside these cases keeps whichever technique the shared effect last used.
             switch (instancingMode)
