@@ -298,7 +298,7 @@ namespace AvatarLegendData.Graphics
         public void DrawInstances(Matrix[] instanceTransforms, Matrix view, Matrix projection)
         {
             if (graphicsDevice == null)
-                throw new InvalidOperationException("InstanceModel.Initialize must be called before DrawInstances.");
+                throw new InvalidOperationException("InstancedModel.Initialize must be called before DrawInstances.");
 
             // An empty batch returns early, so a part never builds a zero-sized instance buffer.
             if (instanceTransforms.Length == 0)
@@ -318,7 +318,7 @@ namespace AvatarLegendData.Graphics
         public void DrawInstances(Matrix[] instanceTransforms, Matrix view, Matrix projection, int startIndex, int drawCount)
         {
             if (graphicsDevice == null)
-                throw new InvalidOperationException("InstanceModel.Initialize must be called before DrawInstances.");
+                throw new InvalidOperationException("InstancedModel.Initialize must be called before DrawInstances.");
 
             if (instanceTransforms.Length == 0)
                 return;
