@@ -121,7 +121,7 @@ namespace AvatarLegendData.Graphics
             {
                 // Reset on every Regular draw, because a Leaves draw leaves AlphaTestDirection at
                 // -1 on the shared effect.
-                effect.Parameters["AlphaTestThreshold"].SetValue(0);
+                effect.Parameters["AlphaTestThreshold"].SetValue(0.0f);
                 effect.Parameters["AlphaTestDirection"].SetValue(1.0f);
             }
             else if (instancingMode == InstancingMode.Leaves)
@@ -263,8 +263,7 @@ namespace AvatarLegendData.Graphics
                 return;
 
             // Normalized, this is about (-0.577, -0.577, -0.577).
-            LightDirection = new Vector3(-1, -1, -1);
-            LightDirection = Vector3.Normalize(LightDirection);
+            LightDirection = Vector3.Normalize(new Vector3(-1, -1, -1));
             // The 1.25 components let the diffuse light brighten surfaces past their texture
             // colour.
             LightColor = new Vector3(1.25f, 1.25f, 1.25f);
